@@ -143,7 +143,7 @@ namespace MomentumDesktop {
             cw.Navigate(Program.StartUrl);
         }
 
-        // Only our own page - or the address under test in -dev mode - may use the desktop bridge,
+        // Only our own page - or the address under test in --dev mode - may use the desktop bridge,
         // hold device permissions, or open an app window by itself.
         static bool Ours(string uri) {
             if (string.IsNullOrEmpty(uri)) return false;
@@ -300,7 +300,9 @@ namespace MomentumDesktop {
             // Height in device-independent pixels: 1600 px at 96 DPI gives 1600/1080*0.9 ≈ 1.333,
             // rounded to a step of 0.05 as 1.35; 1440 px at 144 DPI gives 0.8, raised to 1.0; 2160
             // px at 96 DPI gives 1.8, capped at 1.5.
-            double wh = Screen.FromControl(this).WorkingArea.Height / (DeviceDpi / 96.0);
+            float dpi;
+            using (var g = CreateGraphics()) dpi = g.DpiY;
+            double wh = Screen.FromControl(this).WorkingArea.Height / (dpi / 96.0);
             return Math.Max(1.0, Math.Min(1.5, Math.Round(wh / 1080.0 * 0.9 * 20) / 20));
         }
 

@@ -65,6 +65,9 @@ namespace MomentumDesktop {
             try {
                 Site = ChooseSite();
                 StartUrl = Site;
+                // --dev turns on dev mode; an address right after it is opened instead of Site.
+                int d = Array.IndexOf(args, "--dev");
+                if (d >= 0) { Dev = true; if (d + 1 < args.Length && !args[d + 1].StartsWith("--")) StartUrl = args[d + 1]; }
                 // Handled before install and extraction, so the uninstaller never copies itself
                 // again.
                 if (args.Contains("--uninstall")) { Uninstall(); return 0; }
@@ -96,7 +99,7 @@ namespace MomentumDesktop {
         /// <summary>
         /// Path of the running exe, used both as the copy source and for the installed-copy check.
         /// </summary>
-        static string SelfPath { get { return Process.GetCurrentProcess().MainModule.FileName; } }
+        static string SelfPath { get { return Application.ExecutablePath; } }
 
         /// <summary>
         /// Full paths compared without case, as Windows paths are; launching from the shortcut
