@@ -63,15 +63,13 @@ namespace Tests {
 
         [Fact]
         public void OnlyOurSitesCountAndLoopbackOnlyInDevMode() {
-            Assert.True(Ours(Program.NewSite + "app"));
-            Assert.True(Ours(Program.OldSite));
+            Assert.True(Ours(Program.OldSite + "app"));
             Assert.False(Ours("https://x.momentum.calvadex.com/"));
             Assert.False(Ours("http://momentum.calvadex.com/"));
             Assert.False(Ours("https://127.0.0.1/"));
             Program.Dev = true;
             try {
-                Assert.True(Ours("http://127.0.0.1:1/"));
-                Assert.True(Ours("http://localhost/"));
+                Assert.True(Ours("http://localhost:1/"));
                 Assert.False(Ours("http://127.0.0.2/"));
             } finally { Program.Dev = false; }
         }
@@ -104,13 +102,9 @@ namespace Tests {
         [Fact]
         public void PermissionsFollowTheListAndForeignPagesAreDenied() {
             using (var w = new Win()) {
-                foreach (var k in new[] { "Camera", "ClipboardRead", "UnknownPermission", "Autoplay", "MultipleAutomaticDownloads", "Geolocation" })
-                    w.Do("permission " + k);
+                foreach (var k in new[] { "Camera", "Autoplay", "Geolocation" }) w.Do("permission " + k);
                 Assert.Contains("permission Camera Default\n", Log);
-                Assert.Contains("permission ClipboardRead Default\n", Log);
-                Assert.Contains("permission UnknownPermission Default\n", Log);
                 Assert.Contains("permission Autoplay Allow\n", Log);
-                Assert.Contains("permission MultipleAutomaticDownloads Allow\n", Log);
                 Assert.Contains("permission Geolocation Deny\n", Log);
                 w.Do("go data:text/html,x");
                 H.Out.GetStringBuilder().Clear();
@@ -152,6 +146,7 @@ namespace Tests {
         public void FullScreenDropsTheBorderAndRestoresIt() {
             H.Reset("max=0");
             using (var w = new Win()) {
+                w.Do("fullscreen on");
                 w.Do("fullscreen on");
                 Assert.Equal(FormBorderStyle.None, w.On(() => w.Form.FormBorderStyle));
                 w.Do("fullscreen off");

@@ -83,7 +83,7 @@ namespace Tests {
                 Assert.Contains("loaded " + H.Server, all);
                 Assert.Contains("page hears hello:1.1.0", all);
                 Assert.Contains("explorer.exe stand-in: /select," + file + "\n", all);
-                Assert.DoesNotContain(".missing", all.Substring(all.IndexOf("hello:")));
+                Assert.DoesNotContain("/select," + file + ".missing", all);
             }
             Assert.False(Directory.Exists(Program.InstallDir));
         }

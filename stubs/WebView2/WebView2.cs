@@ -135,7 +135,9 @@ namespace Microsoft.Web.WebView2.Core {
                     NewWindowRequested?.Invoke(this, w);
                     Log("popup " + v + (w.Handled ? " handled" : " opens a window"));
                     break;
-                case "post": WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs { Source = Source, message = v }); break;
+                case "post":
+                    Log("page posts " + v);
+                    WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs { Source = Source, message = v }); break;
                 case "permission":
                     var p = new CoreWebView2PermissionRequestedEventArgs { Uri = Source,
                         PermissionKind = (CoreWebView2PermissionKind)Enum.Parse(typeof(CoreWebView2PermissionKind), v, true) };
@@ -145,6 +147,7 @@ namespace Microsoft.Web.WebView2.Core {
                 case "download": Download(v); break;
                 case "fullscreen":
                     ContainsFullScreenElement = v == "on";
+                    Log("full screen element " + (ContainsFullScreenElement ? "on" : "off"));
                     ContainsFullScreenElementChanged?.Invoke(this, null);
                     break;
                 default: Log("unknown command: " + line); break;
