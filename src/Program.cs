@@ -36,7 +36,8 @@ namespace MomentumDesktop {
         /// </summary>
         public static bool Dev;
         /// <summary>
-        /// The first address MainForm navigates to; Main makes it equal to Site.
+        /// The first address MainForm navigates to; Main makes it equal to Site, or to the address
+        /// given after --dev.
         /// </summary>
         public static string StartUrl;
 
