@@ -60,7 +60,11 @@ namespace Microsoft.Web.WebView2.Core {
             // Lines typed on standard input act as the page or its user, on the UI thread.
             new Thread(() => {
                 string l;
-                while ((l = Console.In.ReadLine()) != null) { string line = l; host.BeginInvoke(new Action(() => Command(line))); }
+                while ((l = Console.In.ReadLine()) != null) {
+                    string line = l;
+                    // A mistyped line is reported, not fatal.
+                    host.BeginInvoke(new Action(() => { try { Command(line); } catch (Exception e) { Log(line + ": " + e.Message); } }));
+                }
             }) { IsBackground = true }.Start();
         }
 
