@@ -97,10 +97,11 @@ namespace Tests {
 
         public static T On<T>(Func<T> f) { return (T)Ui.Invoke(f); }
 
-        public static void Reset(params string[] keep) {
+        // A clean start: no profile, nothing installed, and window.txt holding just these lines.
+        public static void Reset(params string[] lines) {
             foreach (var d in new[] { Path.Combine(Program.Home, "Data"), Program.InstallDir }) if (Directory.Exists(d)) Directory.Delete(d, true);
             Directory.CreateDirectory(Program.Home);
-            File.WriteAllLines(Path.Combine(Program.Home, "window.txt"), keep);
+            File.WriteAllLines(Path.Combine(Program.Home, "window.txt"), lines);
         }
 
         // The built exe, started as the README starts it, with the same HOME and PATH.
