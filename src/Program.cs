@@ -172,8 +172,9 @@ namespace MomentumDesktop {
                 // target is in use.
                 try { File.Copy(SelfPath, InstalledExe, true); }
                 catch (IOException) {
-                    // Running from the install folder already means this is the one.
-                    if (!File.Exists(InstalledExe)) throw;
+                    // Running from the install folder already means this is the one; otherwise
+                    // the older installed exe is in use and this newer copy runs in place.
+                    if (!IsInstalledCopy()) throw;
                 }
                 string target = InstalledExe;
                 Shortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Momentum.lnk"), target);
@@ -231,17 +232,18 @@ namespace MomentumDesktop {
             // false means a missing key is not an error.
             try { Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false); } catch { }
             // This exe is running from the folder, so after exit cmd.exe removes folder and data.
-            // The delay outlives the process; hidden, so no console window ever appears.
+            // Started after the last dialog so the delay outlives the process; hidden, so no
+            // console window ever appears.
             string cmd = "/c timeout /t 3 /nobreak >nul & rmdir /s /q \"" + InstallDir + "\"";
             // Choosing No removes only Home\bin, keeping the Data profile and window.txt, so a
             // reinstall opens the same site with the same stored projects.
             if (alsoData) cmd += " & rmdir /s /q \"" + Home + "\"";
             else cmd += " & rmdir /s /q \"" + Path.Combine(Home, "bin") + "\"";
+            MessageBox.Show("Momentum was removed.", AppName, MessageBoxButtons.OK, MessageBoxIcon.Information);
             try {
                 Process.Start(new ProcessStartInfo("cmd.exe", cmd) {
                     CreateNoWindow = true, UseShellExecute = false, WindowStyle = ProcessWindowStyle.Hidden });
             } catch { }
-            MessageBox.Show("Momentum was removed.", AppName, MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
     }
 }

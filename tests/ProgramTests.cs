@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using MomentumDesktop;
@@ -59,11 +60,17 @@ namespace Tests {
         }
 
         [Fact]
-        public void InstallFailsWhenTheFolderCannotBeMade() {
+        public void InstallFailsWhenTheFolderCannotBeMadeOrTheOldExeIsInUse() {
             Directory.CreateDirectory(Path.GetDirectoryName(Program.InstallDir));
             File.WriteAllText(Program.InstallDir, "in the way");
             try { Assert.False((bool)H.Call(typeof(Program), null, "Install")); }
             finally { File.Delete(Program.InstallDir); }
+            // A running older copy holds its exe open, so this copy must run in place.
+            Installed();
+            try {
+                using (new FileStream(Program.InstalledExe, FileMode.Open, FileAccess.Read, FileShare.Read))
+                    Assert.False((bool)H.Call(typeof(Program), null, "Install"));
+            } finally { Registry.CurrentUser.DeleteSubKeyTree(Key, false); }
         }
 
         [Fact]
@@ -104,8 +111,13 @@ namespace Tests {
             Assert.True(File.Exists(Program.InstalledExe));
             Assert.NotNull(Registry.CurrentUser.OpenSubKey(Key));
 
-            H.Answer("Yes", "No", "OK");
-            H.Call(typeof(Program), null, "Uninstall");
+            // The folder outlasts a last dialog left open, as the running exe would lock it.
+            var un = Task.Run(() => H.Call(typeof(Program), null, "Uninstall"));
+            H.Answer("Yes", "No");
+            Thread.Sleep(5000);
+            Assert.True(Directory.Exists(Program.InstallDir));
+            H.Answer("OK");
+            un.Wait();
             Assert.Null(Registry.CurrentUser.OpenSubKey(Key));
             H.Until(() => !Directory.Exists(Program.InstallDir) && !Directory.Exists(Path.Combine(Program.Home, "bin")), "install folder and bin removed");
             Assert.True(Directory.Exists(Path.Combine(Program.Home, "Data")));
