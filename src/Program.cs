@@ -176,9 +176,8 @@ namespace MomentumDesktop {
                     // the older installed exe is in use and this newer copy runs in place.
                     if (!IsInstalledCopy()) throw;
                 }
-                string target = InstalledExe;
-                Shortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Momentum.lnk"), target);
-                Shortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Momentum.lnk"), target);
+                Shortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Momentum.lnk"), InstalledExe);
+                Shortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Momentum.lnk"), InstalledExe);
                 // Creates the key if missing, otherwise updates its values in place.
                 using (var k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(UninstallKey)) {
                     k.SetValue("DisplayName", AppName);
