@@ -49,12 +49,12 @@ namespace MomentumDesktop {
         /// Runs in each new document before its own scripts; the guard makes a repeat run a no-op.
         /// Helpers send op:value strings that OnMessage parses, host messages come back as
         /// momentum-desktop events, and F11 is caught in the capture phase before the page's own
-        /// handlers. Its version string is written out by hand, apart from Program.Version.
+        /// handlers.
         /// </summary>
         const string Bridge = @"(() => {
   if (window.MomentumDesktop) return;
   const send = m => { try { window.chrome.webview.postMessage(String(m)); } catch (e) {} };
-  window.MomentumDesktop = { version: '1.1.0', platform: 'windows', send,
+  window.MomentumDesktop = { version: '" + Program.Version + @"', platform: 'windows', send,
     fullscreen: () => send('fullscreen'), zoom: v => send('zoom:' + v), reveal: p => send('reveal:' + p), open: u => send('external:' + u) };
   try { window.chrome.webview.addEventListener('message', e => window.dispatchEvent(new CustomEvent('momentum-desktop', { detail: e.data }))); } catch (e) {}
   addEventListener('keydown', e => { if (e.key === 'F11') { e.preventDefault(); send('fullscreen'); } }, true);
