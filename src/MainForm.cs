@@ -120,26 +120,26 @@ namespace MomentumDesktop {
             cw.PermissionRequested += OnPermission;
             // Pop-ups never open a second window here; OpenExternal drops anything other than
             // http, https or mailto.
-            cw.NewWindowRequested += (s, e2) => { e2.Handled = true; OpenExternal(e2.Uri); };
+            cw.NewWindowRequested += (s, e) => { e.Handled = true; OpenExternal(e.Uri); };
             cw.NavigationStarting += OnNavigationStarting;
-            cw.NavigationCompleted += (s, e2) => {
+            cw.NavigationCompleted += (s, e) => {
                 // The offline page replaces only failed loads of our own site; cancelled
                 // navigations are left alone.
-                if (!e2.IsSuccess && e2.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled && Ours(cw.Source))
+                if (!e.IsSuccess && e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled && Ours(cw.Source))
                     cw.NavigateToString(Offline);
             };
             cw.DownloadStarting += OnDownloadStarting;
             // Keeps the window in step when a page element such as a video enters or leaves full
             // screen.
-            cw.ContainsFullScreenElementChanged += (s, e2) => SetFull(cw.ContainsFullScreenElement);
-            cw.DocumentTitleChanged += (s, e2) => Text = "Momentum";
+            cw.ContainsFullScreenElementChanged += (s, e) => SetFull(cw.ContainsFullScreenElement);
+            cw.DocumentTitleChanged += (s, e) => Text = "Momentum";
             cw.WebMessageReceived += OnMessage;
             // Registered before the first Navigate, so the first page already has the bridge.
             await cw.AddScriptToExecuteOnDocumentCreatedAsync(Bridge);
             web.ZoomFactor = Zoom();
             // Stored with two decimals in invariant culture, e.g. 1.25, so Zoom parses it back on
             // any locale.
-            web.ZoomFactorChanged += (s, e2) => { cfg["zoom"] = web.ZoomFactor.ToString("0.00", CultureInfo.InvariantCulture); };
+            web.ZoomFactorChanged += (s, e) => { cfg["zoom"] = web.ZoomFactor.ToString("0.00", CultureInfo.InvariantCulture); };
             cw.Navigate(Program.StartUrl);
         }
 
